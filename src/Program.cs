@@ -54,7 +54,7 @@ namespace OblaNex
                 try
                 {
                     var fileName = Path.Combine("C:\\BELRIDEX", "Base.zip");
-                    var response = client.GetAsync("http://downloads.example/Game/Versions/Base.zip?" + rnd).Result;
+                    var response = client.GetAsync("http://downloads.example/Game/Versions/Base.zip?" + rnd).GetAwaiter().GetResult();
                     response.EnsureSuccessStatusCode();
                     byte[] content = response.Content.ReadAsByteArrayAsync().Result;
                     File.WriteAllBytes(fileName, content);

@@ -55,6 +55,9 @@ mkdir "$tmp/empty"
 serve "$tmp/empty"
 install 404
 check "404: error reported" grep -qF 'An error occurred: ' <<< "$out"
+kill $! && wait $!  # the second stand-in; its port is now closed
+install unreachable
+check "unreachable: error reported" grep -qF 'An error occurred: ' <<< "$out"
 
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
