@@ -82,6 +82,7 @@ namespace OblaNex
                                 continue;
                             }
 
+                            Directory.CreateDirectory(Path.GetDirectoryName(destination));
                             entry.ExtractToFile(destination, true);
                         }
                     }

@@ -35,6 +35,7 @@ with zipfile.ZipFile(sys.argv[1], "w") as z:
     z.writestr("root.txt", "at the root")
     z.writestr("folder/", "")
     z.writestr("folder/inner.txt", "in the folder")
+    z.writestr("bare/inner.txt", "no folder entry")
     z.writestr("../outside.txt", "outside")
 PY
 serve "$tmp/server"
@@ -47,6 +48,7 @@ check "open command starts the launcher" grep -qF \
     '<value name=""type="string">&quot;C:\BELRIDEX\BelridexLauncher.exe&quot; &quot;%1&quot;</value>' <<< "$command"
 check "file at the root unpacked" test "$(cat "$folder/root.txt")" = "at the root"
 check "file in a folder unpacked" test "$(cat "$folder/folder/inner.txt")" = "in the folder"
+check "file without a folder entry unpacked" test "$(cat "$folder/bare/inner.txt")" = "no folder entry"
 check "entry outside the folder skipped" test -z "$(find "$tmp/ok" -name outside.txt)"
 check "Base.zip deleted" test -z "$(find "$tmp/ok" -name '*Base.zip')"
 
