@@ -40,12 +40,11 @@ namespace OblaNex
             Console.WriteLine("Installing BELRIDEX...");
             Console.WriteLine("Setting up URI...");
             RegistryKey uriKey = Registry.CurrentUser.CreateSubKey(@"Software\Classes\belridex");
-            string quote = "\"";
             uriKey.SetValue("", "URL:BELRIDEX Protocol");
             uriKey.SetValue("URL Protocol", "");
             uriKey.Close();
             RegistryKey uriCommand = Registry.CurrentUser.CreateSubKey(@"Software\Classes\belridex\shell\open\command");
-            uriCommand.SetValue("", ("\"C:\\BELRIDEX\\BelridexLauncher.exe" + quote + " \"%1\""));
+            uriCommand.SetValue("", "\"C:\\BELRIDEX\\BelridexLauncher.exe\" \"%1\"");
             uriCommand.Close();
             Console.WriteLine("Downloading base...");
             Directory.CreateDirectory("C:\\BELRIDEX");
