@@ -30,8 +30,8 @@ namespace OblaNex
         }
         static void Main(string[] args)
         {
-            Random rndInt = new Random();
-            long rnd = rndInt.Next(1, int.MaxValue) + ((long)rndInt.Next(int.MaxValue) << 32);
+            Random random = new Random();
+            long rnd = random.Next(1, int.MaxValue) + ((long)random.Next(int.MaxValue) << 32);
             Console.Title = "BELRIDEX Installer";
             Console.WriteLine("Welcome to the BELRIDEX Installer!");
             Console.WriteLine("Press any key to install BELRIDEX.");
